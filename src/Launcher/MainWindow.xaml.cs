@@ -876,7 +876,7 @@ public partial class MainWindow : Window
                     var chosen = dialog.FileNames.Where(path => ngx.Contains(Path.GetFileName(path).ToLowerInvariant())).ToList();
                     if (chosen.Count == 0)
                     {
-                        MessageBox.Show(this, T(""), "Bloodborne", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        MessageBox.Show(this, T("dlss_bad"), "Bloodborne", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
                     string destination = Path.Combine(store.Get("user_dir") is { Length: > 0 } user ? user : Path.Combine(Store.DataDir, "user"), "dlss");
