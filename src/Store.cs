@@ -83,7 +83,7 @@ public sealed class Store
         return node is null ? DefaultText(item, key) : node.GetValueKind() switch {
             JsonValueKind.True => "1",
             JsonValueKind.False => "0",
-            JsonValueKind.Number => node.GetValue<double>().ToString(CultureInfo.InvariantCulture),
+            JsonValueKind.Number => node.Deserialize<double>().ToString(CultureInfo.InvariantCulture),
             _ => node.ToString()
         };
     }
@@ -151,7 +151,7 @@ public sealed class Store
             var key = (string)item["key"]!;
             var type = (string)item["type"]!;
             if ((string?)item["store"] is "settings" && type != "special" && Settings[key] is null)
-                Set(key, Get(key));
+                SetValue(key, Get(key));
         }
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile)!);
         File.WriteAllText(ConfigFile, Settings.ToJsonString(new JsonSerializerOptions {

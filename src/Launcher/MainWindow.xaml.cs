@@ -1593,7 +1593,7 @@ public partial class MainWindow : Window
             button.IsEnabled = false;
             button.Content = O("checking");
             ShowNote(note, "");
-            RunOnlineScript([thd ? "thd-check" : "check"], environment, line =>
+            if (RunOnlineScript([thd ? "thd-check" : "check"], environment, line =>
             {
                 var match = System.Text.RegularExpressions.Regex.Match(line,
                     @"^(\w+): (\S+): (not reachable|reachable)\s*(.*)$");
@@ -1608,7 +1608,12 @@ public partial class MainWindow : Window
             {
                 button.IsEnabled = true;
                 button.Content = O("check");
-            });
+            }) is null)
+            {
+                // No runner, or it failed to start: no exit will come.
+                button.IsEnabled = true;
+                button.Content = O("check");
+            }
         };
         return box;
     }

@@ -64,6 +64,7 @@ public class StoreTests
         store.Set("fps_limit", "144");
         store.Set("test_bool", "1");
         store.Set("test_int", "42");
+        Assert.Equal("42", store.Get("test_int"));
         store.Save();
 
         var again = new Store();
