@@ -1325,12 +1325,12 @@ public partial class MainWindow : Window
                 arrows.Children.Add(earlier);
                 arrows.Children.Add(later);
                 row.Children.Add(arrows);
-                var box2 = new CheckBox { Content = name, IsChecked = !disabled.Contains(name),
+                var enabled = new CheckBox { Content = name, IsChecked = !disabled.Contains(name),
                     VerticalAlignment = VerticalAlignment.Center };
-                row.Children.Add(box2);
-                box2.Click += (_, _) =>
+                row.Children.Add(enabled);
+                enabled.Click += (_, _) =>
                 {
-                    if (box2.IsChecked == true) disabled.Remove(name); else disabled.Add(name);
+                    if (enabled.IsChecked == true) disabled.Remove(name); else disabled.Add(name);
                     Save();
                 };
                 earlier.Click += (_, _) => Move(index, -1);
@@ -1412,11 +1412,11 @@ public partial class MainWindow : Window
             foreach (var (key, fallback, title, file, author, note) in found)
             {
                 bool wanted = enabled.Contains(key) || (fallback && !off.Contains(key));
-                var panel2 = new StackPanel();
-                panel2.Children.Add(new TextBlock { Text = title.Length > 0 ? title : key, TextWrapping = TextWrapping.Wrap });
+                var label = new StackPanel();
+                label.Children.Add(new TextBlock { Text = title.Length > 0 ? title : key, TextWrapping = TextWrapping.Wrap });
                 string detail = file + (author.Length > 0 ? " · " + string.Format(M("author"), author) : "");
-                panel2.Children.Add(new TextBlock { Text = detail, FontSize = 11, Opacity = 0.7 });
-                var check = new CheckBox { Content = panel2, IsChecked = wanted, Margin = new Thickness(0, 3, 0, 3) };
+                label.Children.Add(new TextBlock { Text = detail, FontSize = 11, Opacity = 0.7 });
+                var check = new CheckBox { Content = label, IsChecked = wanted, Margin = new Thickness(0, 3, 0, 3) };
                 if (note.Length > 0)
                     check.ToolTip = note;
                 check.Click += (_, _) =>
@@ -1684,8 +1684,8 @@ public partial class MainWindow : Window
         if (folder is not null)
         {
             // The game's language index picks TROP_XX.XML; TROP.XML is the fallback.
-            int language = int.TryParse(store.Get("language"), out var value) ? value : 1;
-            foreach (string file in new[] { $"TROP_{language:00}.XML", "TROP.XML" })
+            int languageIndex = int.TryParse(store.Get("language"), out var value) ? value : 1;
+            foreach (string file in new[] { $"TROP_{languageIndex:00}.XML", "TROP.XML" })
             {
                 entries = ParseTrophyXml(Path.Combine(folder, file));
                 if (entries.Count > 0)
