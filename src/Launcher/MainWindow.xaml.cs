@@ -334,7 +334,7 @@ public partial class MainWindow : Window
         string choice = store.Get("ui_language");
         language = Languages.Contains(choice)
             ? choice
-            : System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName switch
+            : CultureInfo.CurrentUICulture.TwoLetterISOLanguageName switch
             {
                 "ru" => "ru",
                 "pt" => "pt_BR",
@@ -533,7 +533,7 @@ public partial class MainWindow : Window
                     // Only a visible_when on this key needs the section rebuilt.
                     if (shownSection is { } section && section["items"]!.AsArray()
                         .Any(other => (string?)other?["visible_when"]?["key"] == key))
-                        Dispatcher.BeginInvoke((Action)(() => BuildSection(section)));
+                        Dispatcher.BeginInvoke(() => BuildSection(section));
                 }
                 var choices = Choices(item);
                 return ChoiceCard(item, choices, store.Get(key), changedChoice);
@@ -631,7 +631,7 @@ public partial class MainWindow : Window
                     ("", T("system"), ""), ("ru", "Русский", ""), ("en", "English", ""),
                     ("pt_BR", "Português (Brasil)", ""), ("zh_CN", "简体中文", ""), ("fr_FR", "Français", ""),
                 };
-                void changedLanguage(string value) { store.Set(key, value); Dispatcher.BeginInvoke((Action)ApplyLanguage); }
+                void changedLanguage(string value) { store.Set(key, value); Dispatcher.BeginInvoke(ApplyLanguage); }
                 return ChoiceCard(item, choices, store.Get(key), changedLanguage);
             case "game_dir":
                 return FolderCard(item, key, null);
@@ -743,14 +743,13 @@ public partial class MainWindow : Window
         status.Margin = new Thickness(0, 0, 12, 0);
         line.Children.Add(status);
         var (box, _) = Card(item, line, wide: true);
-        Border card = box;
         TextBlock title = (TextBlock)((StackPanel)((Grid)box.Child).Children[0]).Children[0];
         TextBlock? description = ((StackPanel)((Grid)box.Child).Children[0]).Children.Count > 1
             ? ((StackPanel)((Grid)box.Child).Children[0]).Children[1] as TextBlock : null;
         void show()
         {
             string selected = store.Get("upscaler");
-            card.Visibility = selected is "dlss" or "fsr4" or "fsr411" ? Visibility.Visible : Visibility.Collapsed;
+            box.Visibility = selected is "dlss" or "fsr4" or "fsr411" ? Visibility.Visible : Visibility.Collapsed;
             // nothing to manage without a choice
             if (selected is not ("dlss" or "fsr4" or "fsr411"))
                 return;
@@ -930,7 +929,7 @@ public partial class MainWindow : Window
         // The handler closes over this card's widgets; left registered when the
         // section is rebuilt, every later settings change would still repaint
         // a leftover card nothing shows any more.
-        ((FrameworkElement)box).Unloaded += (_, _) => store.Changed -= changed;
+        box.Unloaded += (_, _) => store.Changed -= changed;
         show();
         return box;
     }
@@ -1171,7 +1170,7 @@ public partial class MainWindow : Window
     {
         if (line is null)
             return;
-        Dispatcher.BeginInvoke((Action)(() =>
+        Dispatcher.BeginInvoke(() =>
         {
             // The log keeps the tail of very long runs.
             if (log.Length > 1_000_000)
@@ -1182,7 +1181,7 @@ public partial class MainWindow : Window
                 LogBox.AppendText(line + "\n");
                 LogBox.ScrollToEnd();
             }
-        }));
+        });
     }
 
     void GameExited()
