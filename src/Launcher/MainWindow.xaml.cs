@@ -151,8 +151,8 @@ public partial class MainWindow : Window
             ["no_runner"] = "Não há bbport-run.exe ao lado do launcher: extraia o arquivo do port inteiro.",
             ["fg_off"] = "Desligada", ["fg_fsr3"] = "FSR 3.1 (experimental)",
             ["fg_dlss2"] = "DLSS 2x (NVIDIA RTX 40/50)", ["fg_dlss3"] = "DLSS 3x (NVIDIA RTX 50)", ["fg_dlss4"] = "DLSS 4x (NVIDIA RTX 50)",
-            ["exited"] = "O jogo terminou, código {0}."
-            ,["primary"] = "Principal", ["is_primary"] = ", principal", ["first_pad"] = "Automático (o primeiro conectado)", ["not_connected"] = "{0} (não conectado)",
+            ["exited"] = "O jogo terminou, código {0}.",
+            ["primary"] = "Principal", ["is_primary"] = ", principal", ["first_pad"] = "Automático (o primeiro conectado)", ["not_connected"] = "{0} (não conectado)",
             ["trophies"] = "Troféus", ["key"] = "Chave dos troféus",
             ["key_description"] = "32 dígitos hexadecimais. Guardada só nas configurações do launcher.",
             ["key_bad"] = "São necessários exatamente 32 dígitos hexadecimais (0-9, A-F).",
@@ -201,8 +201,8 @@ public partial class MainWindow : Window
             ["no_runner"] = "启动器旁没有 bbport-run.exe：请完整解压移植的压缩包。",
             ["fg_off"] = "关闭", ["fg_fsr3"] = "FSR 3.1（实验性）",
             ["fg_dlss2"] = "DLSS 2x（NVIDIA RTX 40/50）", ["fg_dlss3"] = "DLSS 3x（NVIDIA RTX 50）", ["fg_dlss4"] = "DLSS 4x（NVIDIA RTX 50）",
-            ["exited"] = "游戏已退出，代码 {0}。"
-            ,["primary"] = "主显示器", ["is_primary"] = "，主显示器", ["first_pad"] = "自动（第一个连接的）", ["not_connected"] = "{0}（未连接）",
+            ["exited"] = "游戏已退出，代码 {0}。",
+            ["primary"] = "主显示器", ["is_primary"] = "，主显示器", ["first_pad"] = "自动（第一个连接的）", ["not_connected"] = "{0}（未连接）",
             ["trophies"] = "奖杯", ["key"] = "奖杯密钥",
             ["key_description"] = "32 位十六进制数字。只保存在启动器设置中。",
             ["key_bad"] = "必须正好是 32 位十六进制数字（0-9，A-F）。",
@@ -252,8 +252,8 @@ public partial class MainWindow : Window
             ["no_runner"] = "Pas de bbport-run.exe à côté du lanceur : décompressez toute l'archive du portage.",
             ["fg_off"] = "Désactivée", ["fg_fsr3"] = "FSR 3.1 (expérimental)",
             ["fg_dlss2"] = "DLSS 2x (NVIDIA RTX 40/50)", ["fg_dlss3"] = "DLSS 3x (NVIDIA RTX 50)", ["fg_dlss4"] = "DLSS 4x (NVIDIA RTX 50)",
-            ["exited"] = "Le jeu s'est fermé, code {0}."
-            ,["primary"] = "Principal", ["is_primary"] = ", principal", ["first_pad"] = "Auto (le premier connecté)", ["not_connected"] = "{0} (non connecté)",
+            ["exited"] = "Le jeu s'est fermé, code {0}.",
+            ["primary"] = "Principal", ["is_primary"] = ", principal", ["first_pad"] = "Auto (le premier connecté)", ["not_connected"] = "{0} (non connecté)",
             ["trophies"] = "Trophées", ["key"] = "Clé des trophées",
             ["key_description"] = "32 chiffres hexadécimaux. Conservée uniquement dans les paramètres du lanceur.",
             ["key_bad"] = "Il faut exactement 32 chiffres hexadécimaux (0-9, A-F).",
