@@ -1592,6 +1592,11 @@ public partial class MainWindow : Window
             button.IsEnabled = false;
             button.Content = O("checking");
             ShowNote(note, "");
+            void ready()
+            {
+                button.IsEnabled = true;
+                button.Content = O("check");
+            }
             if (RunOnlineScript([thd ? "thd-check" : "check"], environment, line =>
             {
                 var match = System.Text.RegularExpressions.Regex.Match(line,
@@ -1603,15 +1608,10 @@ public partial class MainWindow : Window
                 string reason = match.Groups[4].Value.Trim();
                 results.Add($"{(ok ? "✔" : "⚠")} {shown}: {match.Groups[2].Value} — {(ok ? O("reachable") : O("not_reachable") + (reason.Length > 0 ? $" ({reason})" : ""))}");
                 ShowNote(note, string.Join("\n", results));
-            }, line => { }, _ =>
-            {
-                button.IsEnabled = true;
-                button.Content = O("check");
-            }) is null)
+            }, line => { }, _ => ready()) is null)
             {
                 // No runner, or it failed to start: no exit will come.
-                button.IsEnabled = true;
-                button.Content = O("check");
+                ready();
             }
         };
         return box;
